@@ -1,0 +1,3 @@
+namespace HiMediator;
+
+public interface IRequest<TResponse> : IBaseRequest;
